@@ -1,0 +1,146 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using DraveRio.Core;
+using DraveRio.Services;
+
+namespace DraveRio.UI;
+
+/// <summary>Button for recording a shortcut: click it, press the combination you want, done.</summary>
+internal sealed class ShortcutBox : Button
+{
+    public Shortcut Value { get; private set; }
+    public event Action<Shortcut>? Recorded;
+
+    private readonly KeyCaps caps = new();
+    private readonly TextBlock prompt = new()
+    {
+        Text = "Press the new shortcut…",
+        Opacity = 0.75,
+        Visibility = Visibility.Collapsed
+    };
+    private bool recording;
+
+    public ShortcutBox(Shortcut value)
+    {
+        Value = value;
+        MinWidth = 190;
+        Padding = new Thickness(10, 6, 10, 6);
+        HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left;
+        Content = new Grid { Children = { caps, prompt } };
+        caps.Shortcut = value;
+        ToolTip = "Click, then press the shortcut you want";
+
+        Click += (_, _) => StartRecording();
+        LostKeyboardFocus += (_, _) => StopRecording();
+    }
+
+    public void SetShortcut(Shortcut value)
+    {
+        Value = value;
+        caps.Shortcut = value;
+    }
+
+    private void StartRecording()
+    {
+        if (recording) return;
+        recording = true;
+        caps.Visibility = Visibility.Collapsed;
+        prompt.Visibility = Visibility.Visible;
+        AppServices.Current.Hotkeys.Suspend();
+        Focus();
+    }
+
+    private void StopRecording()
+    {
+        if (!recording) return;
+        recording = false;
+        caps.Visibility = Visibility.Visible;
+        prompt.Visibility = Visibility.Collapsed;
+        AppServices.Current.Hotkeys.Resume();
+    }
+
+    protected override void OnPreviewKeyDown(System.Windows.Input.KeyEventArgs e)
+    {
+        if (!recording) { base.OnPreviewKeyDown(e); return; }
+        e.Handled = true;
+
+        var key = e.Key == System.Windows.Input.Key.System ? e.SystemKey : e.Key; // Alt combinations
+        if (key == System.Windows.Input.Key.Escape) { StopRecording(); return; }
+
+        // Modifiers alone aren't a shortcut yet: wait for the key.
+        if (key is System.Windows.Input.Key.None or System.Windows.Input.Key.LeftCtrl or System.Windows.Input.Key.RightCtrl
+            or System.Windows.Input.Key.LeftAlt or System.Windows.Input.Key.RightAlt
+            or System.Windows.Input.Key.LeftShift or System.Windows.Input.Key.RightShift
+            or System.Windows.Input.Key.LWin or System.Windows.Input.Key.RWin)
+            return;
+
+        var modifiers = Mods.None;
+        var pressed = System.Windows.Input.Keyboard.Modifiers;
+        if (pressed.HasFlag(System.Windows.Input.ModifierKeys.Windows)) modifiers |= Mods.Win;
+        if (pressed.HasFlag(System.Windows.Input.ModifierKeys.Control)) modifiers |= Mods.Ctrl;
+        if (pressed.HasFlag(System.Windows.Input.ModifierKeys.Alt)) modifiers |= Mods.Alt;
+        if (pressed.HasFlag(System.Windows.Input.ModifierKeys.Shift)) modifiers |= Mods.Shift;
+
+        var shortcut = new Shortcut(modifiers, (uint)System.Windows.Input.KeyInterop.VirtualKeyFromKey(key));
+        if (!shortcut.IsUsable)
+        {
+            prompt.Text = "Use Win, Ctrl or Alt with a key";
+            return;
+        }
+
+        // With Win or Alt held, masking keeps their release from opening the Start menu or a menu bar.
+        if (modifiers.HasFlag(Mods.Win) || modifiers.HasFlag(Mods.Alt))
+            KeyboardInput.Mask();
+
+        prompt.Text = "Press the new shortcut…";
+        SetShortcut(shortcut);
+        StopRecording();
+        Recorded?.Invoke(shortcut);
+    }
+}
+
+/// <summary>The shortcut drawn as its keys, separated by "+".</summary>
+internal sealed class KeyCaps : StackPanel
+{
+    public static readonly DependencyProperty ShortcutProperty = DependencyProperty.Register(
+        nameof(Shortcut), typeof(Shortcut), typeof(KeyCaps),
+        new PropertyMetadata(Core.Shortcut.Default, (d, _) => ((KeyCaps)d).Rebuild()));
+
+    public Shortcut Shortcut { get => (Shortcut)GetValue(ShortcutProperty); set => SetValue(ShortcutProperty, value); }
+
+    public KeyCaps()
+    {
+        Orientation = System.Windows.Controls.Orientation.Horizontal;
+        VerticalAlignment = System.Windows.VerticalAlignment.Center;
+        Rebuild();
+    }
+
+    private void Rebuild()
+    {
+        Children.Clear();
+        var keys = Shortcut.Keys;
+        for (var i = 0; i < keys.Length; i++)
+        {
+            if (i > 0) Children.Add(new TextBlock { Text = "+", Opacity = 0.4, FontSize = 12, Margin = new Thickness(6, 0, 6, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center });
+            Children.Add(Cap(keys[i], i == keys.Length - 1));
+        }
+    }
+
+    private UIElement Cap(string text, bool alone)
+    {
+        var boldPart = alone ? text : text[..^1];
+        var inner = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+        inner.Children.Add(new TextBlock { Text = boldPart, FontSize = 12, VerticalAlignment = System.Windows.VerticalAlignment.Center, Opacity = 0.7 });
+        if (!alone)
+        {
+            inner.Children.Add(new TextBlock { Text = text[^1..], FontSize = 13, FontWeight = FontWeights.SemiBold, VerticalAlignment = System.Windows.VerticalAlignment.Center });
+        }
+        return new Border
+        {
+            Padding = new Thickness(alone ? 10 : 7, 1, alone ? 10 : 7, 1),
+            Margin = new Thickness(0.5, 0, 0.5, 0),
+            Child = inner
+        };
+    }
+}
