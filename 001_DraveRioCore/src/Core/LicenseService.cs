@@ -257,6 +257,26 @@ public sealed class LicenseService
         Save();
     }
 
+    /// <summary>Frees this PC's seat on the server so the key can be activated on another PC, then forgets it here.</summary>
+    public async Task<(bool Ok, string? Error)> ReleaseAsync(CancellationToken ct = default)
+    {
+        try
+        {
+            var reply = await api.PostAsync("/api/license/release", new { licenseKey = Key, deviceId = DeviceId, platform = "windows" }, TimeSpan.FromSeconds(15), ct);
+            if (reply.Status != 200)
+            {
+                return (false, reply.String("error") ?? $"Couldn't deactivate (HTTP {reply.Status}).");
+            }
+
+            Deactivate();
+            return (true, null);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            return (false, "Couldn't reach draverio.com. Check your connection and try again.");
+        }
+    }
+
     /// <summary>Forgets the license on this device, keeping only its registration.</summary>
     public void Deactivate()
     {

@@ -8,6 +8,24 @@ using System.Threading.Tasks;
 
 namespace DraveRio.Core;
 
+public sealed record Usage(int? WordsUsed, int? WordsLimit);
+
+public sealed record CompletionRequest(string DeviceId, Provider Provider, string Model, string TargetLanguage, RewriteStyle Style, Tone Tone, string Text, string? LicenseKey, string? ExtraInstructions);
+
+public sealed record CompletionResult(string Text, Usage? Usage, string? PlanType);
+
+public sealed class RewriteException : Exception
+{
+    public RewriteException(RewriteErrorKind kind, string message, Usage? usage = null) : base(message)
+    {
+        Kind = kind;
+        Usage = usage;
+    }
+
+    public RewriteErrorKind Kind { get; }
+    public Usage? Usage { get; }
+}
+
 public sealed record ApiReply(int Status, JsonElement Json)
 {
     public string? String(string name) => Json.ValueKind == JsonValueKind.Object && Json.TryGetProperty(name, out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() : null;

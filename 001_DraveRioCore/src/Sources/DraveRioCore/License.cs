@@ -9,6 +9,8 @@ public readonly record struct LicenseState(PlanKind Kind, DateTimeOffset? Active
 {
     public bool CanRewrite => Kind is PlanKind.Premium or PlanKind.Pro;
 
+    public bool InTrial => TrialEndsAt is not null;
+
     public string StatusText => Kind switch
     {
         PlanKind.None => "No subscription",

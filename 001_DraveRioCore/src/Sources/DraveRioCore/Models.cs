@@ -67,7 +67,7 @@ public sealed class AppSettings
 {
     public Provider Provider { get; set; } = Provider.OpenAI;
     public string Model { get; set; } = "";
-    public RewriteStyle Style { get; set; } = RewriteStyle.Natural;
+    public RewriteStyle Style { get; set; } = RewriteStyle.Neutral;
     public string CustomInstructions { get; set; } = "";
     public bool NoDashes { get; set; }
 
