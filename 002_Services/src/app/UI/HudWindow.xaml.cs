@@ -7,6 +7,8 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using DraveRio.Native;
 
+public enum HudStyle { Working, Success, Warning, Info }
+
 public partial class HudWindow : Window
 {
     private IntPtr handle;

@@ -7,6 +7,8 @@ using DraveRio.Services;
 
 namespace DraveRio.UI;
 
+public enum SettingsPage { Languages, Writing, Model, General, License }
+
 public partial class SettingsWindow : Window
 {
     private static SettingsWindow? open;
@@ -503,7 +505,7 @@ public partial class SettingsWindow : Window
         LicenseStatus.Text = state.StatusText;
         (LicenseGlyph.Text, LicenseGlyph.Foreground) = state.Kind switch
         {
-            PlanKind.TrialActive or PlanKind.Pro => ("\uE930", (System.Windows.Media.Brush)FindResource("SuccessBrush")),
+            PlanKind.Premium or PlanKind.Pro => ("\uE930", (System.Windows.Media.Brush)FindResource("SuccessBrush")),
             PlanKind.Expired => ("\uE7BA", (System.Windows.Media.Brush)FindResource("WarningBrush")),
             _ => ("\uE946", (System.Windows.Media.Brush)FindResource("BrandBrush"))
         };
@@ -590,7 +592,7 @@ public partial class SettingsWindow : Window
         {
             ShowLicenseMessage("Activated. AI Grammatic is ready.", error: false);
         }
-        else if (result.Outcome == ActivationOutcome.ActiveElsewhere)
+        else if (result.Outcome == ActivationOutcome.DeviceConflict)
         {
             ShowLicenseMessage("This license is active on another PC. A license works on one PC and one Mac at a time; you can move it here.", error: true);
             MoveHereButton.Visibility = Visibility.Visible;
@@ -608,11 +610,11 @@ public partial class SettingsWindow : Window
         MoveHereButton.IsEnabled = true;
         switch (result.Outcome)
         {
-            case TransferOutcome.Verified:
+            case TransferOutcome.ActivateNow:
                 MoveHereButton.Visibility = Visibility.Collapsed;
                 ActivateKey(KeyInput.Text); // now that it's free, this succeeds
                 break;
-            case TransferOutcome.Waiting:
+            case TransferOutcome.EmailSent:
                 MoveHereButton.Visibility = Visibility.Collapsed;
                 ShowLicenseMessage(result.Message, error: false);
                 break;
