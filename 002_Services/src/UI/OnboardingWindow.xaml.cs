@@ -20,9 +20,11 @@ public partial class OnboardingWindow : Window
     {
         InitializeComponent();
         app.License.Changed += OnLicenseChanged;
+        app.SettingsChanged += OnSettingsChanged;
         Closed += (_, _) =>
         {
             app.License.Changed -= OnLicenseChanged;
+            app.SettingsChanged -= OnSettingsChanged;
             open = null;
             // Later starts open Settings instead.
             app.Settings.OnboardingDone = true;
@@ -85,6 +87,9 @@ public partial class OnboardingWindow : Window
     }
 
     private void OnLicenseChanged() => Dispatcher.BeginInvoke(LoadLicense);
+
+    // Shortcuts or launch at login changed elsewhere (Settings): page 1 shows the new ones.
+    private void OnSettingsChanged() => Dispatcher.BeginInvoke(LoadHowTo);
 
     private void Trial_Click(object sender, RoutedEventArgs e) => PlanWindow.OpenUrl(Links.Pricing);
 
