@@ -1,101 +1,39 @@
-using System;
-using System.Windows;
-using System.Windows.Controls;
-using DraveRio.Core;
-using DraveRio.Services;
-
 namespace DraveRio.UI;
 
-/// <summary>Button for recording a shortcut: click it, press the combination you want, done.</summary>
-internal sealed class ShortcutBox : Button
+using System.Windows;
+using System.Windows.Automation;
+using System.Windows.Controls;
+using DraveRio.Core;
+
+internal sealed class KeyCaps : StackPanel
 {
-    public Shortcut Value { get; private set; }
-    public event Action<Shortcut>? Recorded;
+    public static readonly DependencyProperty ShortcutProperty = DependencyProperty.Register(nameof(Shortcut), typeof(Shortcut), typeof(KeyCaps), new PropertyMetadata(null, (d, _) => ((KeyCaps)d).Rebuild()));
+    public static readonly DependencyProperty KeyFontSizeProperty = DependencyProperty.Register(nameof(KeyFontSize), typeof(double), typeof(KeyCaps), new PropertyMetadata(13.0, (d, _) => ((KeyCaps)d).Rebuild()));
 
-    private readonly KeyCaps caps = new();
-    private readonly TextBlock prompt = new()
+    public KeyCaps()
     {
-        Text = "Press the new shortcut…",
-        Opacity = 0.75,
-        Visibility = Visibility.Collapsed
-    };
-    private bool recording;
-
-    public ShortcutBox(Shortcut value)
-    {
-        Value = value;
-        MinWidth = 190;
-        Padding = new Thickness(10, 6, 10, 6);
-        HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left;
-        Content = new Grid { Children = { caps, prompt } };
-        caps.Shortcut = value;
-        ToolTip = "Click, then press the shortcut you want";
-
-        Click += (_, _) => StartRecording();
-        LostKeyboardFocus += (_, _) => StopRecording();
+        Orientation = Orientation.Horizontal;
+        VerticalAlignment = VerticalAlignment.Center;
     }
 
-    public void SetShortcut(Shortcut value)
+    public Shortcut? Shortcut { get => (Shortcut?)GetValue(ShortcutProperty); set => SetValue(ShortcutProperty, value); }
+    public double KeyFontSize { get => (double)GetValue(KeyFontSizeProperty); set => SetValue(KeyFontSizeProperty, value); }
+
+    private void Rebuild()
     {
-        Value = value;
-        caps.Shortcut = value;
+        Children.Clear();
+        if (Shortcut == null) return;
+        foreach (var part in Shortcut.Parts)
+            Children.Add(new Border
+            {
+                Style = (Style)Application.Current.FindResource("KeyCap"),
+                Child = new TextBlock { Text = part, FontSize = KeyFontSize, FontWeight = FontWeights.SemiBold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center }
+            });
+        AutomationPropertiesHelper.SetName(this, Shortcut.Display);
     }
+}
 
-    private void StartRecording()
-    {
-        if (recording) return;
-        recording = true;
-        caps.Visibility = Visibility.Collapsed;
-        prompt.Visibility = Visibility.Visible;
-        AppServices.Current.Hotkeys.Suspend();
-        Focus();
-    }
-
-    private void StopRecording()
-    {
-        if (!recording) return;
-        recording = false;
-        caps.Visibility = Visibility.Visible;
-        prompt.Visibility = Visibility.Collapsed;
-        AppServices.Current.Hotkeys.Resume();
-    }
-
-    protected override void OnPreviewKeyDown(System.Windows.Input.KeyEventArgs e)
-    {
-        if (!recording) { base.OnPreviewKeyDown(e); return; }
-        e.Handled = true;
-
-        var key = e.Key == System.Windows.Input.Key.System ? e.SystemKey : e.Key; // Alt combinations
-        if (key == System.Windows.Input.Key.Escape) { StopRecording(); return; }
-
-        // Modifiers alone aren't a shortcut yet: wait for the key.
-        if (key is System.Windows.Input.Key.None or System.Windows.Input.Key.LeftCtrl or System.Windows.Input.Key.RightCtrl
-            or System.Windows.Input.Key.LeftAlt or System.Windows.Input.Key.RightAlt
-            or System.Windows.Input.Key.LeftShift or System.Windows.Input.Key.RightShift
-            or System.Windows.Input.Key.LWin or System.Windows.Input.Key.RWin)
-            return;
-
-        var modifiers = Mods.None;
-        var pressed = System.Windows.Input.Keyboard.Modifiers;
-        if (pressed.HasFlag(System.Windows.Input.ModifierKeys.Windows)) modifiers |= Mods.Win;
-        if (pressed.HasFlag(System.Windows.Input.ModifierKeys.Control)) modifiers |= Mods.Ctrl;
-        if (pressed.HasFlag(System.Windows.Input.ModifierKeys.Alt)) modifiers |= Mods.Alt;
-        if (pressed.HasFlag(System.Windows.Input.ModifierKeys.Shift)) modifiers |= Mods.Shift;
-
-        var shortcut = new Shortcut(modifiers, (uint)System.Windows.Input.KeyInterop.VirtualKeyFromKey(key));
-        if (!shortcut.IsUsable)
-        {
-            prompt.Text = "Use Win, Ctrl or Alt with a key";
-            return;
-        }
-
-        // With Win or Alt held, masking keeps their release from opening the Start menu or a menu bar.
-        if (modifiers.HasFlag(Mods.Win) || modifiers.HasFlag(Mods.Alt))
-            KeyboardInput.Mask();
-
-        prompt.Text = "Press the new shortcut…";
-        SetShortcut(shortcut);
-        StopRecording();
-        Recorded?.Invoke(shortcut);
-    }
+internal static class AutomationPropertiesHelper
+{
+    public static void SetName(DependencyObject element, string name) => AutomationProperties.SetName(element, name);
 }
