@@ -29,11 +29,6 @@ internal sealed class KeyCaps : StackPanel
                 Style = (Style)Application.Current.FindResource("KeyCap"),
                 Child = new TextBlock { Text = part, FontSize = KeyFontSize, FontWeight = FontWeights.SemiBold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center }
             });
-        AutomationPropertiesHelper.SetName(this, Shortcut.Display);
+        AutomationProperties.SetName(this, Shortcut.Display);
     }
-}
-
-internal static class AutomationPropertiesHelper
-{
-    public static void SetName(DependencyObject element, string name) => AutomationProperties.SetName(element, name);
 }
