@@ -29,10 +29,10 @@ public sealed class UsageTracker
     }
 
     // Words left in today's allowance, never below zero.
-    public int WordsLeftToday => Math.Max(0, 50000 - WordsUsedToday);
+    public int WordsLeftToday => Math.Max(0, Catalog.DailyWordLimit - WordsUsedToday);
 
     // Whether today's allowance still has room.
-    public bool CanRewrite => WordsUsedToday < 50000;
+    public bool CanRewrite => WordsUsedToday < Catalog.DailyWordLimit;
 
     // After a rewrite went through. The server's count wins,
     // else count locally.

@@ -157,7 +157,7 @@ public partial class SettingsWindow : Window
             });
         }
 
-        AddLanguageButton.IsEnabled = app.Settings.Languages.Count < 6;
+        AddLanguageButton.IsEnabled = app.Settings.Languages.Count < Catalog.MaxExtraLanguages + 1;
         RefreshShortcutWarnings();
     }
 
@@ -318,12 +318,12 @@ public partial class SettingsWindow : Window
         Instructions.Text = app.Settings.CustomInstructions;
         NoDashes.IsChecked = app.Settings.NoDashes;
         loading = false;
-        InstructionsCount.Text = $"{Instructions.Text.Length} / 500 characters";
+        InstructionsCount.Text = $"{Instructions.Text.Length} / {Catalog.MaxCustomInstructions} characters";
     }
 
     private void Instructions_TextChanged(object sender, TextChangedEventArgs e)
     {
-        InstructionsCount.Text = $"{Instructions.Text.Length} / 500 characters";
+        InstructionsCount.Text = $"{Instructions.Text.Length} / {Catalog.MaxCustomInstructions} characters";
         if (loading)
         {
             return;
@@ -379,7 +379,7 @@ public partial class SettingsWindow : Window
 
         ProviderBox.IsEnabled = ModelBox.IsEnabled = paid;
         UsageCard.Visibility = paid ? Visibility.Visible : Visibility.Collapsed;
-        UsageText.Text = $"{app.Usage.WordsLeftToday:N0} of {50000:N0} words left today. They come back {app.Usage.ResetDescription}.";
+        UsageText.Text = $"{app.Usage.WordsLeftToday:N0} of {Catalog.DailyWordLimit:N0} words left today. They come back {app.Usage.ResetDescription}.";
         loading = false;
     }
 

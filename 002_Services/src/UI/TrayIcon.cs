@@ -39,7 +39,7 @@ internal sealed class TrayIcon : IDisposable
                                 : license.Kind == PlanKind.Expired ? "Your subscription has ended"
                                                                    : "Start your 7-day free trial to rewrite");
         if (license.CanRewrite)
-            Info($"{app.Usage.WordsLeftToday:N0} of {50000:N0} words left today");
+            Info($"{app.Usage.WordsLeftToday:N0} of {Catalog.DailyWordLimit:N0} words left today");
 
         Separator();
         foreach (var language in app.Settings.Languages)
