@@ -15,7 +15,7 @@ public sealed class UsageTracker
     public UsageTracker(Func<DateTimeOffset>? clock = null)
     {
         now = clock ?? (() => DateTimeOffset.UtcNow);
-        day = DateOnly.FromDateTime((clock ?? (() => DateTimeOffset.UtcNow))().UtcDateTime);
+        day = DateOnly.FromDateTime(now().UtcDateTime);
     }
 
     // Words used today; resets on a new UTC day.

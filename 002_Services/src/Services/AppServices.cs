@@ -44,7 +44,7 @@ internal sealed class AppServices
             settingsFile.Save(Settings);
             machine = Settings.FallbackDeviceId;
         }
-        License = new LicenseService(Api, new JsonFile<Core.LicenseData>(AppPaths.License), machine);
+        License = new LicenseService(Api, new JsonFile<LicenseData>(AppPaths.License), machine);
         Rewriter = new RewriteController(this);
     }
 
